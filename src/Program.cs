@@ -70,6 +70,11 @@ namespace FFmpegListren
         }
         static void Main(string[] args)
         {
+            if (args.Length == 1)
+            {
+                Main2(args);
+                return;
+            }
             try
             {
                 while (true)
