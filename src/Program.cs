@@ -204,7 +204,7 @@ namespace FFmpegListren
                 });
                 // Kill is only checked between reads, so a set flag takes effect after the next
                 // line arrives or stdin closes.
-                while (!Kill)
+                while (true)
                 {
                     string line = Console.ReadLine();
                     // A null line means stdin was closed, which is handled like the watched
@@ -215,11 +215,10 @@ namespace FFmpegListren
                         OpenVnKill();
                         break;
                     }
-                    else  if (line!=null&& line.Split(',').Length>=3)
+                    else  if (line!=null&& line.Split(',').Length>=3 && int.TryParse(line.Split(',')[2], out int tempVODId))
                         {
                             string tempType = line.Split(',')[0];
                             string tempStatus = line.Split(',')[1];
-                            int tempVODId = int.Parse(line.Split(',')[2]);
                         if (tempType == "ffmpeg")
                         {
                             lock (FFmpegIds)
