@@ -41,7 +41,7 @@ namespace FFmpegListren
 
             }
         }
-        private static void OpenVnKill(string fileName)
+        private static void DetectorKill(string fileName)
         {
             try
             {
@@ -102,7 +102,7 @@ namespace FFmpegListren
                         // process is touched.
                         if (args.Length > 2)
                         {
-                            OpenVnKill(args[2]);
+                            DetectorKill(args[2]);
                         }
                         break;
                     }
@@ -146,7 +146,7 @@ namespace FFmpegListren
                 }
             }
         }
-        static void OpenVnKill()
+        static void DetectorKill()
         {
             lock (DetectorIds)
             {
@@ -212,7 +212,7 @@ namespace FFmpegListren
                     if (Kill || line == null)
                     {
                         FFmpageKill();
-                        OpenVnKill();
+                        DetectorKill();
                         break;
                     }
                     else  if (line!=null&& line.Split(',').Length>=3 && int.TryParse(line.Split(',')[2], out int tempVODId))
