@@ -215,7 +215,7 @@ namespace FFmpegListren
                         DetectorKill();
                         break;
                     }
-                    else  if (line!=null&& line.Split(',').Length>=3 && int.TryParse(line.Split(',')[2], out int tempVODId))
+                    else  if (line!=null&& line.Split(',').Length>=3 && int.TryParse(line.Split(',')[2], out int tempId))
                         {
                             string tempType = line.Split(',')[0];
                             string tempStatus = line.Split(',')[1];
@@ -227,13 +227,13 @@ namespace FFmpegListren
                                 // so repeated starts of the same id need as many stops.
                                 if (tempStatus == "start")
                                 {
-                                    FFmpegIds.Add(tempVODId);
+                                    FFmpegIds.Add(tempId);
                                 }
                                 else
                                 {
-                                    if (FFmpegIds.Contains(tempVODId))
+                                    if (FFmpegIds.Contains(tempId))
                                     {
-                                        FFmpegIds.Remove(tempVODId);
+                                        FFmpegIds.Remove(tempId);
                                     }
                                 }
                             }
@@ -245,13 +245,13 @@ namespace FFmpegListren
                             {
                                 if (tempStatus == "start")
                                 {
-                                    DetectorIds.Add(tempVODId);
+                                    DetectorIds.Add(tempId);
                                 }
                                 else
                                 {
-                                    if (DetectorIds.Contains(tempVODId))
+                                    if (DetectorIds.Contains(tempId))
                                     {
-                                        DetectorIds.Remove(tempVODId);
+                                        DetectorIds.Remove(tempId);
                                     }
                                 }
                             }
